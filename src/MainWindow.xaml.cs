@@ -135,7 +135,7 @@ namespace UpdateManifestGenerator
                         File.WriteAllBytes(relativePath + ".zz", content);
                     } else
                     {
-                        file.CopyTo(relativePath);
+                        file.CopyTo(relativePath, true);
                     }
                     manifestLine.Append(string.Join("|", new String[] { file.Name,
                         file.DirectoryName.Replace(mInputFolder, "").Trim(new Char[] { '\\' }),
