@@ -48,9 +48,22 @@ namespace UpdateManifestGenerator
             Application.Current.Shutdown();
         }
 
-        private void GenerateBtn_Click(object sender, RoutedEventArgs e)
+        private async void GenerateBtn_Click(object sender, RoutedEventArgs e)
         {
-            Generate();
+            try
+            {
+                await Generate();
+            } catch (Exception ex)
+            {
+                // A failed run leaves its files and lines queued; drop them so the next run
+                // starts empty.
+                while (mFilesQueue.TryDequeue(out _)) { }
+                while (mManifestQueue.TryDequeue(out _)) { }
+                System.Console.WriteLine(ex.StackTrace);
+                MessageBox.Show("Failed", "Result", MessageBoxButton.OK);
+                progressBar.Visibility = Visibility.Collapsed;
+                appGrid.Visibility = Visibility.Visible;
+            }
         }
 
         private async Task Generate()
