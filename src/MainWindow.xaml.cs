@@ -70,7 +70,9 @@ namespace UpdateManifestGenerator
         {
             appGrid.Visibility = Visibility.Collapsed;
             progressBar.Visibility = Visibility.Visible;
-            mInputFolder = inputPath.Text.ToString();
+            // A trailing backslash is trimmed, else the replacement in ProcessFiles drops the
+            // separator after "dist".
+            mInputFolder = inputPath.Text.ToString().TrimEnd(new Char[] { '\\' });
             mOutputFolder = outputPath.Text.ToString();
             // Slashes are trimmed from both ends so that the "/" added before each relative path
             // does not produce "//".
