@@ -133,11 +133,11 @@ namespace UpdateManifestGenerator
                     }
                     // Maps the input path onto the output "dist" tree by text replacement, e.g.
                     // "C:\in\bin\a.dll" becomes "C:\out\dist\bin\a.dll".
-                    String relativePath = file.FullName.Replace(mInputFolder, Path.Combine(mOutputFolder, "dist"));
-                    String relativeDirectory = Path.GetDirectoryName(relativePath);
-                    if (!Directory.Exists(relativeDirectory))
+                    String distPath = file.FullName.Replace(mInputFolder, Path.Combine(mOutputFolder, "dist"));
+                    String distDirectory = Path.GetDirectoryName(distPath);
+                    if (!Directory.Exists(distDirectory))
                     {
-                        Directory.CreateDirectory(relativeDirectory);
+                        Directory.CreateDirectory(distDirectory);
                     }
                     FileStream stream = File.OpenRead(file.FullName);
                     long size = file.Length;
@@ -147,10 +147,10 @@ namespace UpdateManifestGenerator
                         // In deflate mode the manifest size is the compressed length, while the
                         // hash is still taken over the uncompressed input file.
                         size = content.Length;
-                        File.WriteAllBytes(relativePath + ".zz", content);
+                        File.WriteAllBytes(distPath + ".zz", content);
                     } else
                     {
-                        file.CopyTo(relativePath, true);
+                        file.CopyTo(distPath, true);
                     }
                     manifestLine.Append(string.Join("|", new String[] { file.Name,
                         file.DirectoryName.Replace(mInputFolder, "").Trim(new Char[] { '\\' }),
