@@ -72,8 +72,8 @@ namespace UpdateManifestGenerator
             progressBar.Visibility = Visibility.Visible;
             // A trailing backslash is trimmed, else the replacement in ProcessFiles drops the
             // separator after "dist".
-            mInputFolder = inputPath.Text.ToString().TrimEnd(new Char[] { '\\' });
-            mOutputFolder = outputPath.Text.ToString();
+            mInputFolder = inputPath.Text.TrimEnd(new Char[] { '\\' });
+            mOutputFolder = outputPath.Text;
             // Slashes are trimmed from both ends so that the "/" added before each relative path
             // does not produce "//".
             mDist = distURL.Text.Trim(new Char[] { '/' } );
@@ -201,7 +201,7 @@ namespace UpdateManifestGenerator
             // Rewinds the stream because Compress may already have read it to the end; without
             // this the hash is taken over zero bytes.
             stream.Position = 0;
-            SHA256 sha256 = System.Security.Cryptography.SHA256.Create();
+            SHA256 sha256 = SHA256.Create();
             byte[] hashBytes = sha256.ComputeHash(stream);
             return BitConverter.ToString(hashBytes).Replace("-", "").ToLower();
         }
